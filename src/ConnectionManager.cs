@@ -7,8 +7,8 @@ namespace SydeDex
     using System.Threading;
 
     /// <summary>
-    /// Polls adb from a BackgroundWorker. All events are raised on that worker thread, so UI
-    /// handlers must marshal back to the form.
+    /// Polls adb from a BackgroundWorker. Events are raised on that worker thread (the error log on
+    /// the one that ends it), so UI handlers must marshal back to the form.
     /// </summary>
     class ConnectionManager
     {
@@ -56,6 +56,12 @@ namespace SydeDex
             {
                 _WorkThread.CancelAsync();
             }
+            // Waits for OnWorkCompleted, so Run can start the worker again. The worker clears
+            // IsBusy before that, so a signal left from an earlier end only repeats the check.
+            while (_WorkThread.IsBusy)
+            {
+                _WorkThreadStopped.WaitOne();
+            }
         }
 
         protected virtual void OnConnected(string host)
@@ -98,6 +104,10 @@ namespace SydeDex
 
         private void OnWorkCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                OnLogMessage(string.Format("连接检测已停止: {0}", e.Error.Message), true);
+            }
             _WorkThreadStopped.Set();
         }
 
@@ -419,6 +429,8 @@ namespace SydeDex
 
             string output = adbProcess.StandardOutput.ReadToEnd();
             OnLogMessage(string.Format("[OUT]{0}", output), false);
+
+            adbProcess.Close();
 
             if (setConnectFlag) { OnDisconnected(); }
         }

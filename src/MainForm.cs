@@ -1,6 +1,7 @@
 namespace SydeDex
 {
     using System;
+    using System.Threading;
     using System.Windows.Forms;
 
     /// <summary>
@@ -33,7 +34,8 @@ namespace SydeDex
                 }
             }));
             ResetButton.Click += (sender, e) => Manager.AdbReset();
-            Load += (sender, e) => Manager.Run();
+            // Run off the UI thread, so the worker ends there and Stop can wait for it on closing.
+            Load += (sender, e) => ThreadPool.QueueUserWorkItem(state => Manager.Run());
             FormClosing += (sender, e) => Manager.Stop();
         }
     }

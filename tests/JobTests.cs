@@ -4,6 +4,7 @@ namespace SydeDex.Tests
     using System.Globalization;
     using System.IO;
     using System.Linq;
+    using System.Threading.Tasks;
     using Xunit;
 
     /// <summary>
@@ -39,6 +40,10 @@ namespace SydeDex.Tests
             Assert.True(Rig.Wait(() => rig.Count(" devices") >= 6, 15));
             Assert.EndsWith(" kill-server", rig.Messages[0]);
             Assert.Contains("kill-server", rig.OnUi(() => rig.Form.LogBox.Text));
+            // A second Run while the worker polls restarts it; off the UI thread, as Load runs it.
+            Task.Run(() => rig.Form.Manager.Run()).Wait();
+            int polls = rig.Count(" devices");
+            Assert.True(Rig.Wait(() => rig.Count(" devices") > polls, 15));
         }
 
         [Fact]
@@ -49,6 +54,15 @@ namespace SydeDex.Tests
             DateTime clock = DateTime.ParseExact(File.ReadAllText(Path.Combine(rig.Root, "SN1", "clock")).Trim(), "yyyyMMdd.HHmmss", CultureInfo.InvariantCulture);
             Assert.InRange((DateTime.Now - clock).TotalMinutes, 0, 1);
             Assert.Equal(1, rig.Count(string.Format("forward tcp:{0} tcp:", Program.Default_Port)));
+        }
+
+        [Fact]
+        public void J2_PortThatIsNoNumberIsReported()
+        {
+            rig.Prefs("SN1", "localhost:port");
+            rig.Plug("SN1\tdevice");
+            rig.Open();
+            Assert.True(Rig.Wait(() => rig.State.StartsWith("连接检测已停止: "), 15), rig.State);
         }
 
         [Fact]

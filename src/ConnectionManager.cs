@@ -132,9 +132,9 @@ namespace SydeDex
                     {
                         // The clock is set before every connect attempt, so a failed probe repeats
                         // it on the next poll.
-                        VerifyAndroidtime(dev_sn);
+                        SetAndroidTime(dev_sn);
 
-                        string host = TestServerHost(dev_sn);
+                        string host = ReadServerHost(dev_sn);
                         if (host.StartsWith("localhost") || host.StartsWith("127.0.0.1"))
                         {
                             // server running in android.use adb forward
@@ -232,7 +232,7 @@ namespace SydeDex
         /// toybox takes MMddHHmmyyyy.ss and toolbox -s takes yyyyMMdd.HHmmss, both in PC local
         /// time. Each output is only logged, never checked.
         /// </summary>
-        private void VerifyAndroidtime(string dev_serial)
+        private void SetAndroidTime(string dev_serial)
         {
             Process adbProcess = new Process();
 
@@ -308,7 +308,7 @@ namespace SydeDex
             return host;
         }
 
-        private string TestServerHost(string dev_serial)
+        private string ReadServerHost(string dev_serial)
         {
             // Fallback when the prefs file is missing or unreadable, or has no svr_ip line.
             string host = "127.0.0.1:8080";

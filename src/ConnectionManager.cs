@@ -169,8 +169,7 @@ namespace SydeDex
                         // warning isn't repeated every poll.
                         if (last_dev_sn != dev_sn)
                         {
-                            string strtip = string.Format("{0}\n{0},您可能需要重新拔插NJF-501A的电缆.", dev_sn == "offline" ? "设备已离线" : "未检测到设备");
-                            OnLogMessage(strtip, true);
+                            OnLogMessage(string.Format("{0}\n{0},您可能需要重新拔插NJF-501A的电缆.", dev_sn == "offline" ? "设备已离线" : "未检测到设备"), true);
                         }
                     }
                 }

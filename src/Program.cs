@@ -28,7 +28,7 @@ namespace SydeDex
         {
             try
             {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                WebRequest request = WebRequest.Create(url);
                 using (request.GetResponse())
                 {
                     return true;

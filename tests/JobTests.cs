@@ -8,7 +8,7 @@ namespace SydeDex.Tests
     using Xunit;
 
     /// <summary>
-    /// The jobs of JOBS.md through the main window, with stubs/adb as tools/adb.exe. The stand-in
+    /// The program's jobs through the main window, with stubs/adb as tools/adb.exe. The stand-in
     /// reads its device folder from the environment, so the tests run one at a time.
     /// </summary>
     public class JobTests : IDisposable
@@ -34,7 +34,7 @@ namespace SydeDex.Tests
         }
 
         [Fact]
-        public void J1_StartKillsServerThenPollsDevices()
+        public void StartKillsServerThenPollsDevices()
         {
             rig.Open();
             Assert.True(Rig.Wait(() => rig.Count(" devices") >= 6, 15));
@@ -47,7 +47,7 @@ namespace SydeDex.Tests
         }
 
         [Fact]
-        public void J2_ConnectsThroughForward()
+        public void ConnectsThroughForward()
         {
             ConnectThroughForward();
             Assert.Equal(1, rig.Count("shell \"su 0 toybox date "));
@@ -57,7 +57,7 @@ namespace SydeDex.Tests
         }
 
         [Fact]
-        public void J2_PortThatIsNoNumberIsReported()
+        public void PortThatIsNoNumberIsReported()
         {
             rig.Prefs("SN1", "localhost:port");
             rig.Plug("SN1\tdevice");
@@ -66,7 +66,7 @@ namespace SydeDex.Tests
         }
 
         [Fact]
-        public void J3_ConnectsDirectlyToNonLoopbackHost()
+        public void ConnectsDirectlyToNonLoopbackHost()
         {
             string host = "127.0.0.2:" + Rig.FreePort();
             rig.Prefs("SN1", host);
@@ -80,7 +80,7 @@ namespace SydeDex.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void J4_FallsBackTo8080(bool prefsWithoutSvrIp)
+        public void FallsBackTo8080(bool prefsWithoutSvrIp)
         {
             if (prefsWithoutSvrIp) { rig.Prefs("SN1", null); }
             rig.Serve("127.0.0.1:8080");
@@ -91,7 +91,7 @@ namespace SydeDex.Tests
         }
 
         [Fact]
-        public void J5_RetriesUntilServerAnswers()
+        public void RetriesUntilServerAnswers()
         {
             int port = Rig.FreePort();
             rig.Prefs("SN1", "localhost:" + port);
@@ -106,7 +106,7 @@ namespace SydeDex.Tests
         }
 
         [Fact]
-        public void J6_UnplugAndPlugIn()
+        public void UnplugAndPlugIn()
         {
             ConnectThroughForward();
             rig.Plug();
@@ -116,7 +116,7 @@ namespace SydeDex.Tests
         }
 
         [Fact]
-        public void J7_AnotherSerialReconnects()
+        public void AnotherSerialReconnects()
         {
             rig.Prefs("SN2", "localhost:" + ConnectThroughForward());
             rig.Plug("SN2\tdevice");
@@ -126,7 +126,7 @@ namespace SydeDex.Tests
         }
 
         [Fact]
-        public void J8_TipOncePerChangeAndOfflineRestartsAdb()
+        public void TipOncePerChangeAndOfflineRestartsAdb()
         {
             rig.Open();
             Assert.True(Rig.Wait(() => rig.State.StartsWith("未检测到设备"), 15), rig.State);
@@ -141,7 +141,7 @@ namespace SydeDex.Tests
         }
 
         [Fact]
-        public void J9_ResetDisconnectsAndReconnectsAtOnce()
+        public void ResetDisconnectsAndReconnectsAtOnce()
         {
             ConnectThroughForward();
             int resets = rig.Count(" kill-server");
@@ -152,7 +152,7 @@ namespace SydeDex.Tests
         }
 
         [Fact]
-        public void J10_CloseStopsThePoller()
+        public void CloseStopsThePoller()
         {
             rig.Open();
             Assert.True(Rig.Wait(() => rig.Count(" devices") > 0, 15));
@@ -160,7 +160,7 @@ namespace SydeDex.Tests
         }
 
         [Fact]
-        public void J11_LogShowsEveryRunWithItsOutputInOrder()
+        public void LogShowsEveryRunWithItsOutputInOrder()
         {
             ConnectThroughForward();
             string[] log = rig.Messages.TakeWhile(m => m != "[OUT]Done.").Concat(new[] { "[OUT]Done." }).ToArray();
@@ -184,7 +184,7 @@ namespace SydeDex.Tests
         }
 
         [Fact]
-        public void J12_HttpRequestSucceedsOnlyOnSuccessStatus()
+        public void HttpRequestSucceedsOnlyOnSuccessStatus()
         {
             int port = Rig.FreePort();
             string err = "";
